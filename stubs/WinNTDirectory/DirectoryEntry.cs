@@ -112,8 +112,8 @@ namespace System.DirectoryServices
 			if (!"Groups".Equals(methodName, StringComparison.OrdinalIgnoreCase) || SchemaClassName != "User")
 				throw new NotSupportedException($"{SchemaClassName} has no method \"{methodName}\".");
 			var names = line.Length > 4 ? line[4].Split(',').Select(n => n.Trim()) : Enumerable.Empty<string>();
-			return Children.Where(e => e.SchemaClassName == "Group" &&
-				names.Contains(e.Name, StringComparer.OrdinalIgnoreCase)).Cast<object>().ToList();
+			return computer.Where(l => l[0] == "group" && l.Length > 1 && names.Contains(l[1], StringComparer.OrdinalIgnoreCase))
+				.Select(l => (object)new DirectoryEntry(computer, l)).ToList();
 		}
 
 		public void Dispose()
