@@ -3,7 +3,6 @@
 // environment variable WINDOWS_STANDIN_COMPUTER names; see stubs/computer.txt for its form. Only
 // the members that src/Shared calls are here.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
