@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 namespace Shared
@@ -187,7 +188,8 @@ namespace Shared
 			// needs.
 			const uint accessMask = 0xC0000000;
 			IntPtr pPolicy = IntPtr.Zero;
-			if (LsaOpenPolicy(ref lsaUserRight, ref lsaObjAttr, accessMask, out pPolicy) == 0)
+			uint status = LsaOpenPolicy(ref lsaUserRight, ref lsaObjAttr, accessMask, out pPolicy);
+			if (status == 0)
 			{
 				try
 				{
@@ -198,15 +200,17 @@ namespace Shared
 					// Length 38 and MaximumLength 40 including the terminator.
 					privileges[0].Length = (ushort)(privilege.Length * 2);
 					privileges[0].MaximumLength = (ushort)(privileges[0].Length + 2);
-					// The return status is ignored, so a failed grant goes unreported to the
-					// caller.
-					LsaAddAccountRights(pPolicy, sid, privileges, (uint)privileges.Length);
+					status = LsaAddAccountRights(pPolicy, sid, privileges, (uint)privileges.Length);
+					Marshal.FreeHGlobal(privileges[0].Buffer);
 				}
 				finally
 				{
 					LsaClose(pPolicy);
 				}
 			}
+			// A failed open or grant is reported to the caller as the matching Win32 error.
+			if (status != 0)
+				throw new Win32Exception((int)LsaNtStatusToWinError(status));
 		}
 	}
 	#endregion
