@@ -115,14 +115,14 @@ namespace Shared
 				var gaSid = GCHandle.Alloc(sid, GCHandleType.Pinned);
 				try
 				{
-					var lsaUserRight = new LSA_UNICODE_STRING();
+					var systemName = new LSA_UNICODE_STRING();
 					var lsaObjAttr = new LSA_OBJECT_ATTRIBUTES();
 					lsaObjAttr.Length = (uint)Marshal.SizeOf(typeof(LSA_OBJECT_ATTRIBUTES));
 					// 0x800 is POLICY_LOOKUP_NAMES, which is enough to enumerate account rights.
 					const uint accessMask = 0x800;
 					IntPtr pPolicy = IntPtr.Zero;
 					// An empty LSA_UNICODE_STRING for the system name means the local computer.
-					if (LsaOpenPolicy(ref lsaUserRight, ref lsaObjAttr, accessMask, out pPolicy) == 0)
+					if (LsaOpenPolicy(ref systemName, ref lsaObjAttr, accessMask, out pPolicy) == 0)
 					{
 						try
 						{
@@ -135,7 +135,7 @@ namespace Shared
 								// holds no rights, leaves the result empty.
 								if (status == 0 && cCountOfUserRights > 0)
 								{
-									List<string> right = new List<string>();
+									List<string> rights = new List<string>();
 									IntPtr p = pUserRights;
 									// The rights come back as a contiguous array of
 									// LSA_UNICODE_STRING, so the pointer advances by the struct
@@ -145,9 +145,9 @@ namespace Shared
 										LSA_UNICODE_STRING userRight = (LSA_UNICODE_STRING)Marshal.PtrToStructure(p, typeof(LSA_UNICODE_STRING));
 										// Length is in bytes and the strings need not be
 										// null-terminated, so the character count is Length / 2.
-										right.Add(Marshal.PtrToStringUni(userRight.Buffer, userRight.Length / 2));
+										rights.Add(Marshal.PtrToStringUni(userRight.Buffer, userRight.Length / 2));
 									}
-									ret = right.ToArray();
+									ret = rights.ToArray();
 								}
 							}
 							finally
@@ -181,14 +181,14 @@ namespace Shared
 		/// <param name="privilege">Privilege to set</param>
 		internal static void SetPrivilege(IntPtr sid, string privilege)
 		{
-			var lsaUserRight = new LSA_UNICODE_STRING();
+			var systemName = new LSA_UNICODE_STRING();
 			var lsaObjAttr = new LSA_OBJECT_ATTRIBUTES();
 			lsaObjAttr.Length = (uint)Marshal.SizeOf(typeof(LSA_OBJECT_ATTRIBUTES));
 			// 0xC0000000 requests generic read and write access, which adding account rights
 			// needs.
 			const uint accessMask = 0xC0000000;
 			IntPtr pPolicy = IntPtr.Zero;
-			uint status = LsaOpenPolicy(ref lsaUserRight, ref lsaObjAttr, accessMask, out pPolicy);
+			uint status = LsaOpenPolicy(ref systemName, ref lsaObjAttr, accessMask, out pPolicy);
 			if (status == 0)
 			{
 				try
