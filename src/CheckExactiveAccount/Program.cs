@@ -61,13 +61,13 @@ namespace CheckExactiveAccount
 			}
 			else
 			{
-				string n; SecurityIdentifier sid = null;
-				var act = exactiveService.Account;
-				var analyzable = Account.AnalyzeUserAccount(act, out n, out sid, out type);
+				string samName; SecurityIdentifier sid = null;
+				var account = exactiveService.Account;
+				var analyzable = Account.AnalyzeUserAccount(account, out samName, out sid, out type);
 				// If analysis fails, the raw configured account name is printed instead.
 				if (!analyzable)
-				{ n = act; }
-				Console.WriteLine("The service \"{0}\" is running with under the user account \"{1}\".", exactiveService.DisplayName, n);
+				{ samName = account; }
+				Console.WriteLine("The service \"{0}\" is running with under the user account \"{1}\".", exactiveService.DisplayName, samName);
 				Console.WriteLine();
 			}
 			// Flags are never null once a user is found, so this effectively tests whether the

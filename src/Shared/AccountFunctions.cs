@@ -55,8 +55,8 @@ namespace Shared
 
 		internal static bool IsElevated()
 		{
-			var pal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-			if (pal.IsInRole(WindowsBuiltInRole.Administrator))
+			var principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+			if (principal.IsInRole(WindowsBuiltInRole.Administrator))
 				return true;
 			return false;
 		}
@@ -74,12 +74,12 @@ namespace Shared
 			// samName stays unchanged and false is returned.
 			try
 			{
-				var temp = ((NTAccount)sid.Translate(typeof(NTAccount))).Value;
+				var accountName = ((NTAccount)sid.Translate(typeof(NTAccount))).Value;
 				// Only the part after the first backslash is kept, so "NT AUTHORITY\SYSTEM"
 				// becomes "SYSTEM".
-				if (removeDomain && temp.Contains('\\'))
-					temp = temp.Substring(temp.IndexOf('\\') + 1);
-				samName = temp;
+				if (removeDomain && accountName.Contains('\\'))
+					accountName = accountName.Substring(accountName.IndexOf('\\') + 1);
+				samName = accountName;
 				return true;
 			}
 			catch
@@ -104,17 +104,17 @@ namespace Shared
 		internal static DomainType DetermineDomain(string accountName, out string domainName, out string userName)
 		{
 			// More than one backslash is rejected; none means a bare user name with no domain.
-			var dac = accountName.Split(new char[] { '\\' });
-			if (dac.Length > 2)
+			var domainAndUser = accountName.Split(new char[] { '\\' });
+			if (domainAndUser.Length > 2)
 			{ domainName = null; userName = null; return DomainType.Unuseable; }
-			else if (dac.Length == 1)
+			else if (domainAndUser.Length == 1)
 			{ domainName = null; userName = accountName; return DomainType.None; }
 			else
 			{
-				domainName = dac[0].Trim(); userName = dac[1].Trim();
+				domainName = domainAndUser[0].Trim(); userName = domainAndUser[1].Trim();
 				// Leading or trailing blanks around either part make the name unusable rather than
 				// being silently trimmed.
-				if (domainName == "" || domainName != dac[0] || userName != dac[1])
+				if (domainName == "" || domainName != domainAndUser[0] || userName != domainAndUser[1])
 					return DomainType.Unuseable;
 				if (domainName.Equals(".", StringComparison.Ordinal))
 					return DomainType.Dot;

@@ -56,13 +56,13 @@ namespace Shared
 			exactiveUser = null; exactiveService = null;
 			try
 			{
-				using (var localAct = new DirectoryEntry($"WinNT://{Environment.MachineName},computer"))
+				using (var computer = new DirectoryEntry($"WinNT://{Environment.MachineName},computer"))
 				{
 					try
 					{
 						// User and service entries share the computer's children, so both targets
 						// are looked for in one pass.
-						foreach (DirectoryEntry child in localAct.Children)
+						foreach (DirectoryEntry child in computer.Children)
 						{
 							try
 							{
@@ -74,19 +74,19 @@ namespace Shared
 									var flags = GetPropertyValue<int>(child, "UserFlags");
 									exactiveUser.Flags = (UserFlags)(flags.HasValue ? flags.Value : 0);
 									exactiveUser.Sid = GetProperty<byte[]>(child, "ObjectSid");
-									var gps = child.Invoke("Groups", new object[0]) as IEnumerable;
-									if (gps != null)
+									var groups = child.Invoke("Groups", new object[0]) as IEnumerable;
+									if (groups != null)
 									{
-										foreach (var gp in gps)
+										foreach (var group in groups)
 										{
 											// Each group entry is disposed after its SID is read;
 											// the search stops at the first match with
 											// Administrators.
-											using (var ge = new DirectoryEntry(gp))
+											using (var groupEntry = new DirectoryEntry(group))
 											{
-												var sd = GetProperty<byte[]>(ge, "ObjectSid");
-												if (sd != null &&
-													AdminsSidValue.Equals(new SecurityIdentifier(sd, 0).Value, StringComparison.InvariantCultureIgnoreCase))
+												var groupSid = GetProperty<byte[]>(groupEntry, "ObjectSid");
+												if (groupSid != null &&
+													AdminsSidValue.Equals(new SecurityIdentifier(groupSid, 0).Value, StringComparison.InvariantCultureIgnoreCase))
 												{
 													exactiveUser.InAdminsGroup = true;
 													break;
