@@ -61,7 +61,7 @@ namespace CheckExactiveAccount
 			}
 			else
 			{
-				string samName; SecurityIdentifier sid = null;
+				string samName; SecurityIdentifier sid;
 				var account = exactiveService.Account;
 				var analyzable = Account.AnalyzeUserAccount(account, out samName, out sid, out type);
 				// If analysis fails, the raw configured account name is printed instead.

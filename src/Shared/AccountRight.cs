@@ -120,7 +120,7 @@ namespace Shared
 					lsaObjAttr.Length = (uint)Marshal.SizeOf(typeof(LSA_OBJECT_ATTRIBUTES));
 					// 0x800 is POLICY_LOOKUP_NAMES, which is enough to enumerate account rights.
 					const uint accessMask = 0x800;
-					IntPtr pPolicy = IntPtr.Zero;
+					IntPtr pPolicy;
 					// An empty LSA_UNICODE_STRING for the system name means the local computer.
 					if (LsaOpenPolicy(ref systemName, ref lsaObjAttr, accessMask, out pPolicy) == 0)
 					{
@@ -187,7 +187,7 @@ namespace Shared
 			// 0xC0000000 requests generic read and write access, which adding account rights
 			// needs.
 			const uint accessMask = 0xC0000000;
-			IntPtr pPolicy = IntPtr.Zero;
+			IntPtr pPolicy;
 			uint status = LsaOpenPolicy(ref systemName, ref lsaObjAttr, accessMask, out pPolicy);
 			if (status == 0)
 			{

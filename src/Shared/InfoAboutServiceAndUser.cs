@@ -98,7 +98,7 @@ namespace Shared
 								if ("Service".Equals(child.SchemaClassName, StringComparison.InvariantCultureIgnoreCase) &&
 									child.Name.Equals(serviceName, StringComparison.InvariantCultureIgnoreCase))
 								{
-											exactiveService = new ServiceInfo();
+									exactiveService = new ServiceInfo();
 									exactiveService.Name = GetProperty<string>(child, "Name");
 									exactiveService.DisplayName = GetProperty<string>(child, "DisplayName");
 									exactiveService.Path = GetProperty<string>(child, "Path");
